@@ -17,11 +17,13 @@ namespace GITs
         private readonly string _userEmail;
         private string _lastKnownCommitHash;
 
-        public GitService(string repoPath, string userName, string userEmail)
+        public GitService(string repoPath, string userName, string userEmail,
+            System.Windows.Forms.TextBox logTextBox = null)
         {
             _repoPath = repoPath;
             _userName = userName;
             _userEmail = userEmail;
+            _logTextBox = logTextBox;
         }
 
         public bool CommitAndPush(string commitMessage, string remoteName = "origin", string branchName = "main")
@@ -90,7 +92,7 @@ namespace GITs
             LogMessage("Все изменения добавлены в staging area");
         }
 
-        private Commit CreateCommit(Repository repo, string message)
+        private LibGit2Sharp.Commit CreateCommit(Repository repo, string message)
         {
             var author = new Signature(_userName, _userEmail, DateTimeOffset.Now);
             var commit = repo.Commit(message, author, author);
