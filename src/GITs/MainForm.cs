@@ -25,7 +25,6 @@ namespace GITs
             Dock = DockStyle.Fill
         };
         internal readonly Button CommitAndPushButton;
-        private readonly Button _startCheckButton;
         private CancellationTokenSource _periodicCheckCancellation;
 
         public MainForm()
@@ -45,7 +44,7 @@ namespace GITs
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
             CommitAndPushButton = AddButton(buttons, "Коммит и отправка", CommitAndPush);
             AddButton(buttons, "Проверить обновления", async (s, e) => await CreateService().CheckForUpdatesAndPullAsync());
-            _startCheckButton = AddButton(buttons, "Запустить проверку", StartPeriodicCheck);
+            AddButton(buttons, "Запустить проверку", StartPeriodicCheck);
             AddButton(buttons, "Остановить проверку", (s, e) => _periodicCheckCancellation?.Cancel());
             AddButton(buttons, "Статус", (s, e) => ShowErrors(() => CreateService().ShowStatus()));
             AddButton(buttons, "Текущая ветка", (s, e) => ShowErrors(() => Log($"🌿 Текущая ветка: {CreateService().GetCurrentBranch()}")));
@@ -92,7 +91,8 @@ namespace GITs
         private async void StartPeriodicCheck(object sender, EventArgs e)
         {
             // Одна служба и один токен на весь цикл; кнопка запуска недоступна, пока он идет.
-            _startCheckButton.Enabled = false;
+            var startButton = (Button)sender;
+            startButton.Enabled = false;
             _periodicCheckCancellation = new CancellationTokenSource();
             try
             {
@@ -104,7 +104,7 @@ namespace GITs
                 // Отмена во время ожидания - обычный способ остановить цикл.
             }
             Log("⏹ Периодическая проверка остановлена");
-            _startCheckButton.Enabled = true;
+            startButton.Enabled = true;
         }
 
         private void ShowErrors(Action action)
