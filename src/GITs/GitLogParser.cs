@@ -66,7 +66,7 @@ namespace GITs
                     // Example format: "Wed May 21 11:57:24 2025 +0300"
                     if (DateTime.TryParseExact(
                             dateMatch.Groups[1].Value.Trim(),
-                            "ddd MMM d HH:mm:ss yyyy zz00",
+                            "ddd MMM d HH:mm:ss yyyy zzz",
                             CultureInfo.GetCultureInfo("en-US"),
                             DateTimeStyles.AdjustToUniversal,
                             out DateTime parsed))
@@ -122,8 +122,9 @@ namespace GITs
                 return new Commit1[0];
 
             // The zero-width lookahead keeps "commit <hash>" at the start of each block, so
-            // ParseCommit can match its header.
-            var commitBlocks = Regex.Split(log.Trim(), @"(?=\bcommit\s+[a-f0-9]{40})");
+            // ParseCommit can match its header. It only splits at the start of a line, because
+            // message lines are indented and may mention other commits' hashes.
+            var commitBlocks = Regex.Split(log.Trim(), @"(?m)(?=^commit\s+[a-f0-9]{40})");
 
             var commits = new List<Commit1>();
             // Index 0 is skipped because the lookahead split leaves whatever precedes the first

@@ -310,8 +310,9 @@ namespace GITs
                         LogMessage("💾 Сохраняем текущие изменения...");
                         // The backup commit matters because conflict handling does a hard reset;
                         // uncommitted edits would be lost, but committed ones stay in history. If
-                        // the backup fails, the failure is only logged and the pull still runs.
-                        CreateBackupCommit(repo, "Auto-backup before pull");
+                        // the backup fails, the pull does not run.
+                        if (!CreateBackupCommit(repo, "Auto-backup before pull"))
+                            return false;
                     }
 
                     // 2. Настройки для pull
@@ -332,9 +333,9 @@ namespace GITs
 
                     // 3. Выполняем pull
                     var merger = new Signature(_userName, _userEmail, DateTimeOffset.Now);
-                    // Pull fetches again and merges the upstream of the currently checked-out
-                    // branch, not necessarily remoteName/branchName.
-                    var result = Commands.Pull(repo, merger, pullOptions);
+                    // Merges the remote-tracking branch fetched and compared above,
+                    // remoteName/branchName, into the currently checked-out branch.
+                    var result = repo.Merge(repo.Branches[$"{remote.Name}/{branchName}"], merger, pullOptions.MergeOptions);
 
                     // 4. Обрабатываем результат
                     if (result.Status == MergeStatus.Conflicts)
@@ -369,7 +370,7 @@ namespace GITs
             });
         }
 
-        private void CreateBackupCommit(Repository repo, string message)
+        private bool CreateBackupCommit(Repository repo, string message)
         {
             try
             {
@@ -377,10 +378,12 @@ namespace GITs
                 var author = new Signature(_userName, _userEmail, DateTimeOffset.Now);
                 repo.Commit(message, author, author);
                 LogMessage("📦 Создан резервный коммит");
+                return true;
             }
             catch (Exception ex)
             {
                 LogMessage($"⚠️ Не удалось создать резервный коммит: {ex.Message}");
+                return false;
             }
         }
 
@@ -392,7 +395,8 @@ namespace GITs
 
             foreach (var conflict in conflicts)
             {
-                LogMessage($"🔴 Конфликт в файле: {conflict.Theirs.Path}");
+                // Theirs is null when the incoming side deleted the file.
+                LogMessage($"🔴 Конфликт в файле: {(conflict.Theirs ?? conflict.Ours).Path}");
             }
 
             // Сбрасываем индекс к состоянию HEAD

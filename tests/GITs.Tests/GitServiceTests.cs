@@ -52,6 +52,8 @@ namespace GITs.Tests
         [Fact]
         public async Task CheckForUpdatesPullsNewCommitsOnce()
         {
+            TempRepos.Git(_repos.Work, "checkout -q -b feature");
+            TempRepos.Git(_repos.Work, "push -q -u origin feature");
             string oldHash = TempRepos.Git(_repos.Work, "rev-parse HEAD");
             string newHash = _repos.PushFromOtherClone("c.txt", "remote");
             var service = Service();
@@ -70,14 +72,31 @@ namespace GITs.Tests
         [Fact]
         public async Task CheckForUpdatesKeepsLocalChangeAndResetsOnConflict()
         {
-            _repos.PushFromOtherClone("a.txt", "theirs");
+            _repos.PushFromOtherClone("a.txt", null);
             File.WriteAllText(Path.Combine(_repos.Work, "a.txt"), "mine");
 
             Assert.False(await Service().CheckForUpdatesAndPullAsync());
+            Assert.Contains("Конфликт в файле: a.txt", _log.Text);
             Assert.Contains("Merge отменен из-за конфликтов", _log.Text);
             Assert.Equal("", TempRepos.Git(_repos.Work, "status --porcelain"));
             Assert.Equal("Auto-backup before pull", TempRepos.Git(_repos.Work, "log -1 --format=%s"));
             Assert.Equal("mine", File.ReadAllText(Path.Combine(_repos.Work, "a.txt")));
+        }
+
+        [Fact]
+        public async Task CheckForUpdatesDoesNotPullWhenBackupFails()
+        {
+            TempRepos.Commit(_repos.Work, "notes.txt", "base", "notes");
+            TempRepos.Commit(_repos.Work, "a.txt", "mine", "mine");
+            _repos.PushFromOtherClone("a.txt", "theirs");
+            File.WriteAllText(Path.Combine(_repos.Work, "notes.txt"), "edit");
+            // A nested repository with a commit cannot be staged, so the backup commit fails.
+            TempRepos.Git(_repos.Work, "init -q lib");
+            TempRepos.Commit(Path.Combine(_repos.Work, "lib"), "n.txt", "n", "n");
+
+            Assert.False(await Service().CheckForUpdatesAndPullAsync());
+            Assert.Contains("Не удалось создать резервный коммит", _log.Text);
+            Assert.Equal("edit", File.ReadAllText(Path.Combine(_repos.Work, "notes.txt")));
         }
 
         [Fact]

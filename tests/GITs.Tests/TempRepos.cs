@@ -24,7 +24,7 @@ namespace GITs.Tests
             Git(Work, "push -q -u origin main");
         }
 
-        /// <summary>Commits a file in a second clone, pushes it and returns the new hash.</summary>
+        /// <summary>Commits a file (deleted when text is null) in a second clone, pushes it and returns the new hash.</summary>
         public string PushFromOtherClone(string file, string text)
         {
             string other = Path.Combine(Root, "other");
@@ -37,7 +37,10 @@ namespace GITs.Tests
 
         public static void Commit(string dir, string file, string text, string message, string options = "")
         {
-            File.WriteAllText(Path.Combine(dir, file), text);
+            if (text == null)
+                File.Delete(Path.Combine(dir, file));
+            else
+                File.WriteAllText(Path.Combine(dir, file), text);
             Git(dir, "add -A");
             Git(dir, $"commit -q -m \"{message}\" {options}");
         }
