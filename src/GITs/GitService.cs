@@ -318,11 +318,6 @@ namespace GITs
                     // 2. Настройки для pull
                     var pullOptions = new PullOptions
                     {
-                        FetchOptions = new FetchOptions
-                        {
-                            CredentialsProvider = (url, usernameFromUrl, types) =>
-                                GetCredentials(url, usernameFromUrl)
-                        },
                         MergeOptions = new MergeOptions
                         {
                             FastForwardStrategy = FastForwardStrategy.Default,
