@@ -135,10 +135,10 @@ namespace GITs
                 if (string.IsNullOrWhiteSpace(block))
                     continue;
 
-                var commit1 = ParseCommit(block);
-                if (commit1 != null)
+                var commit = ParseCommit(block);
+                if (commit != null)
                 {
-                    commits.Add(commit1);
+                    commits.Add(commit);
                 }
             }
             return commits.ToArray();
