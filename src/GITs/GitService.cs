@@ -316,21 +316,18 @@ namespace GITs
                     }
 
                     // 2. Настройки для pull
-                    var pullOptions = new PullOptions
+                    var mergeOptions = new MergeOptions
                     {
-                        MergeOptions = new MergeOptions
-                        {
-                            FastForwardStrategy = FastForwardStrategy.Default,
-                            CommitOnSuccess = true,
-                            FailOnConflict = false
-                        }
+                        FastForwardStrategy = FastForwardStrategy.Default,
+                        CommitOnSuccess = true,
+                        FailOnConflict = false
                     };
 
                     // 3. Выполняем pull
                     var merger = new Signature(_userName, _userEmail, DateTimeOffset.Now);
                     // Merges the remote-tracking branch fetched and compared above,
                     // remoteName/branchName, into the currently checked-out branch.
-                    var result = repo.Merge(repo.Branches[$"{remote.Name}/{branchName}"], merger, pullOptions.MergeOptions);
+                    var result = repo.Merge(repo.Branches[$"{remote.Name}/{branchName}"], merger, mergeOptions);
 
                     // 4. Обрабатываем результат
                     if (result.Status == MergeStatus.Conflicts)
